@@ -1,0 +1,107 @@
+using System;
+using LootRascalsOauth;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace LootRascalsOauthCpp {
+public unsafe class LootRascalsOauthWorker : IDisposable {
+	Server server;
+	readonly std.@string *stdCode;
+	readonly std.@string *stdUri;
+
+	public LootRascalsOauthWorker() {
+		server = new Server();
+
+		var code = (std.@string*)Module1.@new(24u);
+		bool codeReady = false;
+		// If setup throws, the finally frees the block before the field is set; a null allocation
+		// skips setup and leaves the field null.
+		try {
+			if (code != null) {
+				*(int*)((byte*)code + 16) = 0;
+				*(int*)((byte*)code + 20) = 0;
+				Module1.Tidy(code, false, 0u);
+			}
+			codeReady = true;
+		} finally {
+			if (!codeReady)
+				Module1.delete(code);
+		}
+		stdCode = code;
+
+		var uri = (std.@string*)Module1.@new(24u);
+		bool uriReady = false;
+		try {
+			if (uri != null) {
+				*(int*)((byte*)uri + 16) = 0;
+				*(int*)((byte*)uri + 20) = 0;
+				Module1.Tidy(uri, false, 0u);
+			}
+			uriReady = true;
+		} finally {
+			if (!uriReady)
+				Module1.delete(uri);
+		}
+		stdUri = uri;
+	}
+
+	/// <summary>
+	/// Null fields are skipped, and each string is tidied before its memory is deleted.
+	/// </summary>
+	void ReleaseStrings() {
+		var v = stdCode;
+		if (v != null) {
+			Module1.Tidy(v, true, 0u);
+			Module1.delete(v);
+		}
+		v = stdUri;
+		if (v != null) {
+			Module1.Tidy(v, true, 0u);
+			Module1.delete(v);
+		}
+	}
+
+	public void DoGoogleAuth() {
+		server.DoGoogleAuth();
+	}
+
+	public void DoFacebookAuth() {
+		server.DoFacebookAuth();
+	}
+
+	public void CancelAuth() {
+		server.CancelAuth();
+	}
+
+	/// <summary>
+	/// U1 returns a one-byte bool to native callers.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool IsAuthComplete() {
+		return server.State==Server.EState.Complete;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool IsAuthFailed() {
+		return server.State==Server.EState.Failed;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	public bool IsAuthCancelled() {
+		return server.State==Server.EState.Cancelled;
+	}
+
+	/// <summary>
+	/// Strings are released only when disposing is true, i.e. through Dispose().
+	/// </summary>
+	protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
+		if (disposing)
+			ReleaseStrings();
+	}
+
+	public void Dispose() {
+		Dispose(true);
+		GC.SuppressFinalize(this);
+	}
+}
+}
