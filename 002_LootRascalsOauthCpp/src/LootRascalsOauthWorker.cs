@@ -78,17 +78,17 @@ public unsafe class LootRascalsOauthWorker : IDisposable {
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool IsAuthComplete() {
-		return server.State==Server.EState.Complete;
+		return server.State==Server.EState.STATE_SUCCESS;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool IsAuthFailed() {
-		return server.State==Server.EState.Failed;
+		return server.State==Server.EState.STATE_FAIL;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool IsAuthCancelled() {
-		return server.State==Server.EState.Cancelled;
+		return server.State==Server.EState.STATE_CANCELLED;
 	}
 
 	/// <summary>
