@@ -18,6 +18,7 @@ public class WorkerTests {
 			Assert.True(worker.IsAuthComplete());
 			Assert.False(worker.IsAuthFailed());
 			Assert.False(worker.IsAuthCancelled());
+			worker.Dispose(); // and the using block disposes it again
 		}
 	}
 

@@ -6,8 +6,8 @@ using System.Runtime.InteropServices;
 namespace LootRascalsOauthCpp {
 public unsafe class LootRascalsOauthWorker : IDisposable {
 	Server server;
-	readonly std.@string *stdCode;
-	readonly std.@string *stdUri;
+	std.@string *stdCode;
+	std.@string *stdUri;
 
 	public LootRascalsOauthWorker() {
 		server = new Server();
@@ -46,18 +46,20 @@ public unsafe class LootRascalsOauthWorker : IDisposable {
 	}
 
 	/// <summary>
-	/// Null fields are skipped, and each string is tidied before its memory is deleted.
+	/// Null fields are skipped, and each string is tidied before its memory is deleted and its field nulled.
 	/// </summary>
 	void ReleaseStrings() {
 		var v = stdCode;
 		if (v != null) {
 			Module1.Tidy(v, true, 0u);
 			Module1.delete(v);
+			stdCode = null;
 		}
 		v = stdUri;
 		if (v != null) {
 			Module1.Tidy(v, true, 0u);
 			Module1.delete(v);
+			stdUri = null;
 		}
 	}
 
