@@ -94,7 +94,7 @@ namespace LootRascalsOauth
 				PrintDebugMessage( "Created authorisation request string." );
 
 				PrintDebugMessage( "Opening browser..." );
-				var sp = OpenBrowser( authorizationRequest );
+				OpenBrowser( authorizationRequest );
 				PrintDebugMessage( "Browser opened." );
 
 				State = EState.STATE_PENDING_AWAITING_CONTEXT;
@@ -240,7 +240,7 @@ namespace LootRascalsOauth
 				PrintDebugMessage( "Created authorisation request string." );
 
 				PrintDebugMessage( "Opening browser..." );
-				var sp = OpenBrowser( authorizationRequest );
+				OpenBrowser( authorizationRequest );
 				PrintDebugMessage( "Browser opened." );
 
 				State = EState.STATE_PENDING_AWAITING_CONTEXT;
