@@ -319,13 +319,13 @@ namespace LootRascalsOauth
 								// Get code and state.
 								PrintDebugMessage("Getting code and state...");
 								string code = context.Request.QueryString.Get( "code" );
-								string stateFromPKCE = context.Request.QueryString.Get("state");
+								string receivedNonce = context.Request.QueryString.Get("state");
 								PrintDebugMessage( "Got code and state." );
 
 								// Check nonce.
-								if( stateFromPKCE != nonce )
+								if( receivedNonce != nonce )
 								{
-									PrintDebugMessage( string.Format( "Received request with invalid state ({0})", stateFromPKCE ) );
+									PrintDebugMessage( string.Format( "Received request with invalid state ({0})", receivedNonce ) );
 									State = EState.STATE_FAIL;
 								}
 								else
