@@ -49,16 +49,14 @@ public unsafe class LootRascalsOauthWorker : IDisposable {
 	/// Null fields are skipped, and each string is tidied before its memory is deleted and its field nulled.
 	/// </summary>
 	void ReleaseStrings() {
-		var v = stdCode;
-		if (v != null) {
-			Module1.Tidy(v, true, 0u);
-			Module1.delete(v);
+		if (stdCode != null) {
+			Module1.Tidy(stdCode, true, 0u);
+			Module1.delete(stdCode);
 			stdCode = null;
 		}
-		v = stdUri;
-		if (v != null) {
-			Module1.Tidy(v, true, 0u);
-			Module1.delete(v);
+		if (stdUri != null) {
+			Module1.Tidy(stdUri, true, 0u);
+			Module1.delete(stdUri);
 			stdUri = null;
 		}
 	}
