@@ -18,8 +18,8 @@ public unsafe class LootRascalsOauthWorker : IDisposable {
 		// skips setup and leaves the field null.
 		try {
 			if (code != null) {
-				*(int*)((byte*)code + 16) = 0;
-				*(int*)((byte*)code + 20) = 0;
+				code->size = 0;
+				code->capacity = 0;
 				Module1.Tidy(code, false, 0u);
 			}
 			codeReady = true;
@@ -33,8 +33,8 @@ public unsafe class LootRascalsOauthWorker : IDisposable {
 		bool uriReady = false;
 		try {
 			if (uri != null) {
-				*(int*)((byte*)uri + 16) = 0;
-				*(int*)((byte*)uri + 20) = 0;
+				uri->size = 0;
+				uri->capacity = 0;
 				Module1.Tidy(uri, false, 0u);
 			}
 			uriReady = true;
